@@ -1,0 +1,6 @@
+namespace MathCalc
+{
+    internal class SymbolicExpressionParser
+    {
+    }
+}
