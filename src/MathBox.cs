@@ -103,8 +103,10 @@ public class MathBox : Control
         _dragging = true;
         _dragMoved = false;
 
-        // A click directly on a segment is left to the TextBox to place the caret.
-        if (e.OriginalSource is TextBox) return;
+        // A click on a segment is left to the TextBox to place the caret. The hit element is
+        // usually a part inside the TextBox's template, so its ancestors are checked too.
+        for (var d = e.OriginalSource as DependencyObject; d is not null && d != this; d = VisualTreeHelper.GetParent(d))
+            if (d is TextBox) return;
 
         var point = e.GetPosition(_root);
 
