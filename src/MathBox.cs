@@ -410,6 +410,27 @@ public class MathBox : Control
             var isCtrl = Keyboard.Modifiers == ModifierKeys.Control;
             if (e.Key is Key.Back or Key.Delete || isCtrl && e.Key == Key.X)
             {
+                // Ctrl+X first copies the selection as text: the selected text of each segment and
+                // each control's expression. A control with an empty box has no expression, so the
+                // selection is then left in place rather than lost.
+                if (e.Key == Key.X)
+                {
+                    var (sSeg, sCh) = _selStart;
+                    var (eSeg, eCh) = _selEnd;
+                    var text = new System.Text.StringBuilder();
+                    try
+                    {
+                        for (var i = sSeg; i <= eSeg; i++)
+                            text.Append(Root.Children[i] switch
+                            {
+                                TextBox seg => seg.Text[(i == sSeg ? sCh : 0)..(i == eSeg ? eCh : seg.Text.Length)],
+                                IMathControl ctrl => ctrl.ToExpression(),
+                                _ => ""
+                            });
+                    }
+                    catch (MathInputException) { e.Handled = true; return; }
+                    Clipboard.SetText(text.ToString());
+                }
                 DeleteCrossSelection(); e.Handled = true; return;
             }
             // Navigation keys drop the selection across segments but are not handled, so the
