@@ -118,8 +118,8 @@ public class MathBox : Control
         {
             var segPoint = seg.TranslatePoint(new Point(0, 0), _root);
             // Only the horizontal distance to each segment's center is compared.
-            var box = segPoint.X + seg.ActualWidth / 2;
-            var dist = Math.Abs(point.X - box);
+            var centerX = segPoint.X + seg.ActualWidth / 2;
+            var dist = Math.Abs(point.X - centerX);
             
             if (dist < minDist) 
             { 
