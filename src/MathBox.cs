@@ -439,11 +439,9 @@ public class MathBox : Control
                 Key.Left or Key.Up or Key.Right or Key.Down) ClearSelection();
         }
 
-        /// <summary> 
-        /// Back: 캐럿이 경계조건(왼쪽 끝)에 도달하려 하면 
-        /// 수신한 세그먼트(tb)를 상위 MathBox(idx).Root
-        /// .Chilren[idx - 1]을 확인한다.
-        /// </summary>
+        // Back: 캐럿이 경계조건(왼쪽 끝)에 도달하려 하면
+        // 수신한 세그먼트(tb)를 상위 MathBox(idx).Root
+        // .Children[idx - 1]을 확인한다.
         if (e.Key == Key.Back && atStart && idx > 0)
         {
             if (Root.Children[idx - 1] is TextBox prev)
@@ -467,10 +465,8 @@ public class MathBox : Control
             MathEditorState.RaiseChanged();
             e.Handled = true;
         }
-        /// <summary>
-        /// Left/Right: 캐럿이 경계에 있으면 이웃 세그먼트나 이웃 서식으로 이동하고,
-        /// MathBox의 끝이면 상위 MathBox로 빠져나간다.
-        /// </summary>
+        // Left/Right: 캐럿이 경계에 있으면 이웃 세그먼트나 이웃 서식으로 이동하고,
+        // MathBox의 끝이면 상위 MathBox로 빠져나간다.
         else if (e.Key == Key.Left && atStart)
         {
             if (idx > 0)
