@@ -62,7 +62,7 @@ public class MathBox : Control
             new FrameworkPropertyMetadata(15.0));
     }
 
-        public MathBox()
+    public MathBox()
     {
         Loaded += (_, _) => UpdateEmptyHint();
         PreviewMouseLeftButtonDown += MathBox_PreviewMouseLeftButtonDown;
@@ -675,7 +675,7 @@ public class MathBox : Control
     {
         var children = Root!.Children;
         var n = children.Count;
-        for (var i = 0; i <= n - 1; i++)
+        for (var i = 0; i < n; i++)
         {
             var child = children[i];
             var c = child.TranslatePoint(new Point(0, 0), Root);
